@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -11,7 +12,7 @@ namespace Core.Tests
 
         public DatabaseManagerTests()
         {
-            connectionString = TestDatabase.Create("core-" + Guid.NewGuid().ToString("N"));
+            connectionString = TestDatabase.Create(Path.GetTempFileName());
             db = new DatabaseManager(connectionString);
         }
 

@@ -7,9 +7,8 @@ namespace Core.Tests
     /// <summary>Makes a new database from MFDB.sql through the provider that the config names.</summary>
     internal static class TestDatabase
     {
-        public static string Create(string name)
+        public static string Create(string path)
         {
-            string path = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, name + ".db");
             File.Delete(path);
             string connectionString = "Data Source=" + path;
             using (DbConnection connection = DbProviderFactories.GetFactory("SqlServerStandIn").CreateConnection())
