@@ -26,16 +26,6 @@ namespace SqlServerStandIn
             return new StandInConnection();
         }
 
-        public override DbCommand CreateCommand()
-        {
-            return new StandInCommand();
-        }
-
-        public override DbParameter CreateParameter()
-        {
-            return new SqliteParameter();
-        }
-
         // The one text format in which DateTime values are written, so that SQL compares them as text.
         internal const string DateFormat = "yyyy-MM-dd HH:mm:ss.fffffff";
 
