@@ -19,6 +19,7 @@ namespace Example
                 db.AddNews(new News { Region = 1, DateStamp = DateTime.Now, Message = "The service is up." });
                 db.AddRequest(new Requests { Id = db.GetNextIdForRequests(), UserId = db.GetLoginID("bob", "secret"), Message = "I need a bike", DateStamp = DateTime.Now });
             }
+            db.Dispose();
 
             ChannelFactory<ICoreService> factory = new ChannelFactory<ICoreService>("CoreService");
             ICoreService service = factory.CreateChannel();

@@ -3,6 +3,7 @@
 // LINQ to SQL and DatabaseManager send into SQL that SQLite runs. A config registers it under the
 // invariant name SqlServerStandIn in system.data/DbProviderFactories.
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
@@ -43,6 +44,10 @@ namespace SqlServerStandIn
     public sealed class StandInConnection : DbConnection
     {
         internal readonly SqliteConnection Inner = new SqliteConnection();
+        // SQL Server ends the readers and commands still open on a connection when it closes, while SQLite
+        // closes only when all of them are ended: so the connection keeps those used on it and ends them.
+        private readonly List<SqliteCommand> commands = new List<SqliteCommand>();
+        private readonly List<SqliteDataReader> readers = new List<SqliteDataReader>();
 
         public override string ConnectionString
         {
@@ -61,7 +66,31 @@ namespace SqlServerStandIn
 
         public override void Close()
         {
+            foreach (SqliteDataReader reader in readers)
+                reader.Close();
+            foreach (SqliteCommand command in commands)
+                command.Dispose();
+            readers.Clear();
+            commands.Clear();
             Inner.Close();
+        }
+
+        internal void Used(SqliteCommand command)
+        {
+            if (!commands.Contains(command))
+                commands.Add(command);
+        }
+
+        internal void Ended(SqliteCommand command)
+        {
+            commands.Remove(command);
+        }
+
+        internal SqliteDataReader Opened(SqliteDataReader reader)
+        {
+            readers.RemoveAll(open => open.IsClosed);
+            readers.Add(reader);
+            return reader;
         }
 
         public override void ChangeDatabase(string databaseName)
@@ -82,7 +111,10 @@ namespace SqlServerStandIn
         protected override void Dispose(bool disposing)
         {
             if (disposing)
+            {
+                Close();
                 Inner.Dispose();
+            }
             base.Dispose(disposing);
         }
     }
@@ -187,11 +219,23 @@ namespace SqlServerStandIn
 
         protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior)
         {
-            return PrepareInner().ExecuteReader(behavior);
+            return connection.Opened(PrepareInner().ExecuteReader(behavior));
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                if (connection != null)
+                    connection.Ended(inner);
+                inner.Dispose();
+            }
+            base.Dispose(disposing);
         }
 
         private SqliteCommand PrepareInner()
         {
+            connection.Used(inner);
             inner.CommandText = Translate(CommandText);
             foreach (DbParameter parameter in inner.Parameters)
             {

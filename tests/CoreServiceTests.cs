@@ -3,7 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.Text;
 using RRClient.ServiceReference1;
 using Xunit;
 
@@ -28,6 +30,7 @@ namespace Core.Tests
             for (int i = 0; i < 3; i++)
                 db.AddNews(new News { Region = 1, DateStamp = DateTime.Now.AddMinutes(i), Message = "news " + i });
             db.AddNews(new News { Region = 2, DateStamp = DateTime.Now.AddHours(1), Message = "elsewhere" });
+            db.Dispose();
 
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -104,6 +107,24 @@ namespace Core.Tests
         public void LastNewsAreTheNewestOfTheRegion()
         {
             Assert.Equal(new[] { "news 2", "news 1" }, service.GetLastNews().Select(n => n.Message));
+
+            int open = OpenHandles("service-tests.db"), most = 0;
+            for (int i = 0; i < 20; i++)
+            {
+                service.GetLastNews();
+                most = Math.Max(most, OpenHandles("service-tests.db"));
+            }
+            Assert.InRange(most, 0, open + 3);
+        }
+
+        [DllImport("libc")]
+        private static extern int readlink(string path, byte[] buffer, int size);
+
+        private static int OpenHandles(string file)
+        {
+            var buffer = new byte[4096];
+            return Directory.GetFileSystemEntries("/proc/self/fd")
+                .Count(fd => readlink(fd, buffer, buffer.Length) is int n && n > 0 && Encoding.UTF8.GetString(buffer, 0, n).EndsWith("/" + file));
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Core.Tests
@@ -91,6 +93,8 @@ namespace Core.Tests
             Assert.Equal("c", db.GetChatSessionById(stale).KeyString);
             Assert.Null(db.GetChatSessionById("x"));
             Assert.Null(db.CheckMySession(mine));
+            Assert.Null(db.CheckMySession(99));
+            Assert.Null(db.CheckMySession("x"));
 
             db.UpdateChatSessionStatus(other, false);
             Assert.Null(db.GetRandomChatSession(mine));
@@ -101,6 +105,13 @@ namespace Core.Tests
             Assert.Equal(stale, db.CheckMySession("a").GuestChatId);
             Assert.Equal(stale, db.GetChatSessionById("a").GuestChatId);
             Assert.Null(db.GetRandomChatSession(stale));
+
+            Task<List<int>>[] adding = Enumerable.Range(0, 8).Select(i => Task.Factory.StartNew(() =>
+            {
+                var manager = new DatabaseManager(connectionString);
+                return Enumerable.Range(0, 10).Select(j => manager.AddChatSession(new ChatSessions { KeyString = "p" + i, DateStamp = DateTime.Now })).ToList();
+            }, TaskCreationOptions.LongRunning)).ToArray();
+            Assert.Equal(80, adding.SelectMany(task => task.Result).Distinct().Count());
         }
 
         [Fact]

@@ -4,9 +4,10 @@ using System.Linq;
 
 namespace Core
 {
-    public class DatabaseManager
+    public class DatabaseManager : IDisposable
     {
         private MFDBDataContext db;
+        private static readonly object nextIdLock = new object();
 
         public DatabaseManager(string ConnectionString)
         {
@@ -15,6 +16,11 @@ namespace Core
         public DatabaseManager()
         {
             db = new MFDBDataContext();
+        }
+        public void Dispose()
+        {
+            db.Connection.Close();
+            db.Dispose();
         }
 
         public void CheckConnection()
@@ -60,7 +66,7 @@ namespace Core
                 (from tmp in db.ChatSessions
                  where tmp.Id == SessionId
                  select tmp).ToList<ChatSessions>();
-            if (find[0].GuestChatId == 0)
+            if (find.Count == 0 || find[0].GuestChatId == 0)
                 return null;
             else
                 return find[0];
@@ -72,7 +78,7 @@ namespace Core
                 (from tmp in db.ChatSessions
                  where tmp.KeyString == Token
                  select tmp).ToList<ChatSessions>();
-            if (find[0].GuestChatId == 0)
+            if (find.Count == 0 || find[0].GuestChatId == 0)
                 return null;
             else
                 return find[0];
@@ -109,14 +115,14 @@ namespace Core
             try
             {
                 Random rndm = new Random();
-                int RCount = rndm.Next(CountFind - 1);
+                int RCount = rndm.Next(CountFind);
                 var find = (from tmp in db.ChatSessions
                             where (tmp.GuestChatId == 0) && (tmp.Status == true) && 
                                  (tmp.DateStamp.AddMinutes(1) > DateTime.Now) && (tmp.Id != mySession)
                             select tmp).Skip(RCount).Take(1).ToList<ChatSessions>();
                 return find[0];
             }
-            catch
+            catch (ArgumentOutOfRangeException)
             {
                 return null;
             }
@@ -172,18 +178,24 @@ namespace Core
         public int AddChatSession(ChatSessions chatSession)
         {
             CheckConnection();
-            chatSession.Id = GetNextIdForChatSessions();
-            chatSession.Status = true;
-            db.ChatSessions.InsertOnSubmit(chatSession);
-            db.SubmitChanges();
+            lock (nextIdLock)
+            {
+                chatSession.Id = GetNextIdForChatSessions();
+                chatSession.Status = true;
+                db.ChatSessions.InsertOnSubmit(chatSession);
+                db.SubmitChanges();
+            }
             return chatSession.Id;
         }
         public int AddChatMessage(ChatMessages chatMessage)
         {
             CheckConnection();
-            chatMessage.Id = GetNextIdForChatMessages();
-            db.ChatMessages.InsertOnSubmit(chatMessage);
-            db.SubmitChanges();
+            lock (nextIdLock)
+            {
+                chatMessage.Id = GetNextIdForChatMessages();
+                db.ChatMessages.InsertOnSubmit(chatMessage);
+                db.SubmitChanges();
+            }
             return chatMessage.Id;
         }
         public List<ChatMessages> GetChatMessages(int ChatSession1, int ChatSession2, int AfterId)
@@ -471,9 +483,12 @@ namespace Core
             newUser.Password = Password;
             newUser.IP = IP;
             newUser.DateRegistration = DateTime.Now;
-            newUser.Id = this.GetNextIdForUser();
-            db.Users.InsertOnSubmit(newUser);
-            db.SubmitChanges();
+            lock (nextIdLock)
+            {
+                newUser.Id = this.GetNextIdForUser();
+                db.Users.InsertOnSubmit(newUser);
+                db.SubmitChanges();
+            }
         }
         public void SetAliveFalse(string KeyString)
         {

@@ -13,7 +13,7 @@ namespace Core
     /// connection string MFDB and reads its other settings from appSettings.
     /// </summary>
     [ServiceBehavior(InstanceContextMode = InstanceContextMode.PerCall)]
-    public class CoreService : ICoreService
+    public class CoreService : ICoreService, IDisposable
     {
         private readonly DatabaseManager db = new DatabaseManager();
 
@@ -161,6 +161,11 @@ namespace Core
         public byte[] GetUpdatedFile(string FileName)
         {
             return File.ReadAllBytes(Path.Combine(UpdateFolder, Path.GetFileName(FileName)));
+        }
+
+        public void Dispose()
+        {
+            db.Dispose();
         }
 
         private static string UpdateFolder

@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using RRClient.ServiceReference1;
 
 namespace Core
@@ -17,11 +18,15 @@ namespace Core
             }
         }
 
-        /// <summary>Opens a ServiceHost for CoreService with BasicHttpBinding at the address.</summary>
+        /// <summary>Opens a ServiceHost for CoreService with BasicHttpBinding at the address; each call's
+        /// instance is released (disposed by CoreServiceInstances) after the call.</summary>
         public static ServiceHost Open(string address)
         {
             ServiceHost host = new ServiceHost(typeof(CoreService), new Uri(address));
-            host.AddServiceEndpoint(typeof(ICoreService), new BasicHttpBinding(), "");
+            ServiceEndpoint endpoint = host.AddServiceEndpoint(typeof(ICoreService), new BasicHttpBinding(), "");
+            foreach (OperationDescription operation in endpoint.Contract.Operations)
+                operation.Behaviors.Find<OperationBehaviorAttribute>().ReleaseInstanceMode = ReleaseInstanceMode.AfterCall;
+            host.Description.Behaviors.Add(new CoreServiceInstances());
             host.Open();
             return host;
         }
