@@ -46,7 +46,7 @@ namespace SqlServerStandIn
         internal readonly SqliteConnection Inner = new SqliteConnection();
         // SQL Server ends the readers and commands still open on a connection when it closes, while SQLite
         // closes only when all of them are ended: so the connection keeps those used on it and ends them.
-        private readonly List<SqliteCommand> commands = new List<SqliteCommand>();
+        private readonly HashSet<SqliteCommand> commands = new HashSet<SqliteCommand>();
         private readonly List<SqliteDataReader> readers = new List<SqliteDataReader>();
 
         public override string ConnectionString
@@ -77,8 +77,7 @@ namespace SqlServerStandIn
 
         internal void Used(SqliteCommand command)
         {
-            if (!commands.Contains(command))
-                commands.Add(command);
+            commands.Add(command);
         }
 
         internal void Ended(SqliteCommand command)
