@@ -411,7 +411,7 @@ namespace Core
                 where tmp.UserId == UserId
                 orderby tmp.DateStamp descending
                 select tmp;
-            return (find).Count();
+            return find.Count();
         }
         public int GetCountResponcesForRequest(int IdRequest)
         {
@@ -667,14 +667,14 @@ namespace Core
         public int GetRequestAliveFindCount(int MyUserId, string request = "")
         {
             CheckConnection();
-            string loa = "%";
+            string likePattern = "%";
             if (request != "")
-                loa = "%" + request.Replace(" ", "%") + "%";
+                likePattern = "%" + request.Replace(" ", "%") + "%";
             string sql =
                 @"SELECT COUNT(Id)
   FROM [dbo].[Requests]
   where [Status] = 0 and UserId <> {0} and [Message] like {1}";
-            var find = db.ExecuteQuery<int>(sql, MyUserId, loa);
+            var find = db.ExecuteQuery<int>(sql, MyUserId, likePattern);
             return find.ToList<int>()[0];
         }
 
@@ -692,9 +692,9 @@ namespace Core
                 ccount = countFind - offset;
             else
                 ccount = count;
-            string loa = "";
+            string likePattern = "";
             if (request != "")
-                loa = "%" + request.Replace(" ", "%") + "%";
+                likePattern = "%" + request.Replace(" ", "%") + "%";
             string sql =
 @"SELECT [t2].[Id], [t2].[UserName], [t2].[UserId], [t2].[Message], [t2].[DateStamp], [t2].[DateRegistration]
 FROM (
@@ -705,7 +705,7 @@ FROM (
     ) AS [t2]
 WHERE [t2].[ROW_NUMBER] BETWEEN {2} + 1 AND {2} + {3}
 ORDER BY [t2].[ROW_NUMBER]"; //Native  sql   
-            var find = db.ExecuteQuery<DataRequestWithUserName>(sql, MyUserId, loa, offset, ccount);
+            var find = db.ExecuteQuery<DataRequestWithUserName>(sql, MyUserId, likePattern, offset, ccount);
             return find.ToList<DataRequestWithUserName>();
         }
 
